@@ -15,7 +15,6 @@ namespace WanIP
             var ifaces = NetworkInterface.GetAllNetworkInterfaces();
             foreach (var net in ifaces)
             {
-                var localIP = net.GetIPProperties().UnicastAddresses[0].Address;
                 try {
                     var iface = net.GetIPProperties();
                     foreach (var gw in iface.GatewayAddresses)
