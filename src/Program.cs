@@ -58,12 +58,12 @@ namespace WanIP
                 "ST:upnp:rootdevice\r\n" +
                 "MAN:\"ssdp:discover\"\r\n" +
                 "MX:3\r\n";
-                var _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                var _socket = new Socket(deviceIP.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
                 _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 1500);
                 byte[] data = System.Text.Encoding.ASCII.GetBytes(req);
                 _socket.SendTo(data, data.Length, SocketFlags.None, endPoint);
                 //read response
-                IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
+                IPEndPoint ep = new IPEndPoint(deviceIP.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
                 EndPoint receivedFrom = (EndPoint)ep;
                 var buffer = new byte[1024];
                 int receivedLength = _socket.ReceiveFrom(buffer, ref receivedFrom);

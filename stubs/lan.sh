@@ -2,9 +2,10 @@
 # Stand-in network for WanIP: a UPnP gateway (the real miniupnpd from Debian's miniupnpd-nftables)
 # and a LAN host, each in a network namespace of its own; runs COMMAND on the LAN host.
 # Usage, as root: stubs/lan.sh WAN_ADDRESS COMMAND...
-# The gateway is 10.77.0.1 on the LAN (10.77.0.0/24) and WAN_ADDRESS on its WAN side; the LAN
-# host is 10.77.0.2 with its default route via the gateway, and also holds nic0, an interface with
-# no address, as real hosts do. Nothing touches the machine's own namespace.
+# The gateway is 10.77.0.1 and fd77::1 on the LAN (10.77.0.0/24, fd77::/64) and WAN_ADDRESS on its
+# WAN side; the LAN host is 10.77.0.2 and fd77::2 with its default routes via the gateway, and also
+# holds nic0, an interface with no address, as real hosts do. Nothing touches the machine's own
+# namespace.
 # Exits with COMMAND's status.
 set -e
 if [ $# -lt 2 ]; then echo "usage: $0 WAN_ADDRESS COMMAND..." >&2; exit 2; fi
@@ -35,6 +36,10 @@ ip -n "$gw" link set lan0 up
 ip -n "$lan" addr add 10.77.0.2/24 dev eth0
 ip -n "$lan" link set eth0 up
 ip -n "$lan" route add default via 10.77.0.1
+# and over IPv6: fd77::1 on the gateway, fd77::2 on the host
+ip -n "$gw" addr add fd77::1/64 dev lan0 nodad
+ip -n "$lan" addr add fd77::2/64 dev eth0 nodad
+ip -n "$lan" route add default via fd77::1
 # an interface with no address on the LAN host
 ip -n "$lan" link add nic0 type veth peer name nic1 netns "$gw"
 # WAN: wan0 holds WAN_ADDRESS; its peer wan1 stays in the gateway namespace

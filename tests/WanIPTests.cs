@@ -31,6 +31,7 @@ namespace WanIP.Tests
                 process.WaitForExit();
 
                 Assert.Contains("Gateway 10.77.0.1 has WAN IP: 100.128.0.42", output);
+                Assert.Contains("Gateway fd77::1 has WAN IP: 100.128.0.42", output);
                 Assert.Equal(0, process.ExitCode);
             }
         }
