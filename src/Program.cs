@@ -50,11 +50,11 @@ namespace WanIP
         {
             try
             {
-                string portString = "1900";
-                var endPoint = new IPEndPoint(deviceIP, Convert.ToInt32(portString));
+                int port = 1900;
+                var endPoint = new IPEndPoint(deviceIP, port);
                 //build request string for service info
                 string req = "M-SEARCH * HTTP/1.1\r\n" +
-                "HOST:" + deviceIP + ":" + portString + "\r\n" +
+                "HOST:" + deviceIP + ":" + port + "\r\n" +
                 "ST:upnp:rootdevice\r\n" +
                 "MAN:\"ssdp:discover\"\r\n" +
                 "MX:3\r\n";
@@ -63,8 +63,7 @@ namespace WanIP
                 byte[] data = System.Text.Encoding.ASCII.GetBytes(req);
                 _socket.SendTo(data, data.Length, SocketFlags.None, endPoint);
                 //read response
-                IPEndPoint ep = new IPEndPoint(deviceIP.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
-                EndPoint receivedFrom = (EndPoint)ep;
+                EndPoint receivedFrom = new IPEndPoint(deviceIP.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
                 var buffer = new byte[1024];
                 int receivedLength = _socket.ReceiveFrom(buffer, ref receivedFrom);
 
