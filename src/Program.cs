@@ -4,7 +4,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.IO;
 using System.Xml;
-using System.Diagnostics;
 
 namespace WanIP
 {
@@ -127,9 +126,6 @@ namespace WanIP
                     var xml = new XmlDocument();
                     xml.XmlResolver = null;
                     xml.LoadXml(serviceXml);
-
-                    var nsMgr = new XmlNamespaceManager(xml.NameTable);
-                    nsMgr.AddNamespace("", "urn:schemas-upnp-org:device-1-0");
                     return xml;
                 }
                 catch (Exception ex)
