@@ -57,14 +57,14 @@ namespace WanIP
                 "ST:upnp:rootdevice\r\n" +
                 "MAN:\"ssdp:discover\"\r\n" +
                 "MX:3\r\n";
-                var _socket = new Socket(deviceIP.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-                _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 1500);
+                var socket = new Socket(deviceIP.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 1500);
                 byte[] data = System.Text.Encoding.ASCII.GetBytes(req);
-                _socket.SendTo(data, data.Length, SocketFlags.None, endPoint);
+                socket.SendTo(data, data.Length, SocketFlags.None, endPoint);
                 //read response
                 EndPoint receivedFrom = new IPEndPoint(deviceIP.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
                 var buffer = new byte[1024];
-                int receivedLength = _socket.ReceiveFrom(buffer, ref receivedFrom);
+                int receivedLength = socket.ReceiveFrom(buffer, ref receivedFrom);
 
                 string response = System.Text.Encoding.ASCII.GetString(buffer, 0, receivedLength);
                 if (response.Length > 0)
