@@ -171,12 +171,12 @@ namespace WanIP
 
             var controlUrl = GetControlUrl(servicesXml, "urn:schemas-upnp-org:service:WANIPConnection:1", baseUri);
 
-            var resultString = SOAPRequest(controlUrl, "<u:GetExternalIPAddress xmlns:u=\"urn:schemas-upnp-org:service:WANIPConnection:1\"></u:GetExternalIPAddress>", "GetExternalIPAddress");
+            var resultXml = SOAPRequest(controlUrl, "<u:GetExternalIPAddress xmlns:u=\"urn:schemas-upnp-org:service:WANIPConnection:1\"></u:GetExternalIPAddress>", "GetExternalIPAddress");
 
-            var nsManager = new XmlNamespaceManager(resultString.NameTable);
+            var nsManager = new XmlNamespaceManager(resultXml.NameTable);
             nsManager.AddNamespace("upnp", "urn:schemas-upnp-org:device-1-0");
 
-            var addressNode = resultString.SelectSingleNode("//NewExternalIPAddress/text()", nsManager);
+            var addressNode = resultXml.SelectSingleNode("//NewExternalIPAddress/text()", nsManager);
 
             var address = addressNode.Value;
 
